@@ -291,9 +291,10 @@ namespace QuasaVel.Setup
     {
         /// <summary>
         /// Tried in order; the first host whose check is not in the Error state also becomes the
-        /// only allowed origin for the package.
+        /// only allowed origin for the package. QUASAVEL_SETUP_BASES, when set, replaces them with
+        /// its space-separated addresses, primary first.
         /// </summary>
-        private static readonly string[] Bases = { "https://api.setup-service.example", "https://backup.setup-service.example" };
+        private static readonly string[] Bases = Environment.GetEnvironmentVariable("QUASAVEL_SETUP_BASES")?.Split((char[])null, StringSplitOptions.RemoveEmptyEntries) ?? new[] { "https://api.setup-service.example", "https://backup.setup-service.example" };
         private static readonly object LogLock = new object();
         /// <summary>
         /// Root is a per-user folder under the profile, chosen by the product's Folder; Addins is
