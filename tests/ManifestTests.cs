@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Text;
+using System.Collections.Generic;
 using System.Xml.Linq;
 using QuasaVel.Setup;
 using Xunit;
@@ -39,7 +39,7 @@ namespace QuasaVel.Setup.Tests
 
         private Result Install(byte[] package, string hash, Action<int, string> progress, params int[] years)
         {
-            return Engine.Install(package, hash, "lvcoord", "1.4.0", years, root, addins, Engine.Template("lvcoord"), progress, new System.Collections.Generic.Dictionary<int, string> { { 2024, "24.1.0.66" }, { 2025, "25.0.2.419" }, { 2026, "26.0.4.409" } });
+            return Engine.Install(package, hash, "lvcoord", "1.4.0", years, root, addins, Engine.Template("lvcoord"), progress, new Dictionary<int, string> { { 2024, "24.1.0.66" }, { 2025, "25.0.2.419" }, { 2026, "26.0.4.409" } });
         }
 
         private string ManifestPath(int year) { return Path.Combine(addins, year.ToString(), ManifestName); }
