@@ -272,6 +272,7 @@ namespace QuasaVel.Setup
     bool replaced = false;
     var touched = new List<string>();
     var backups = new Dictionary<string, byte[]>();
+    var aside = new Dictionary<string, string>();
     try
     {
       if (progress != null) progress(65, "Verifying SHA256");
@@ -328,13 +329,13 @@ namespace QuasaVel.Setup
           foreach (string file in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
           {
             // Each staged file maps to the same relative path under the existing version folder. A
-            // year folder with any missing or differing file is removed so it can be replaced
-            // whole.
+            // year folder with any missing or differing file is moved aside so it can be replaced
+            // whole; it is deleted once the install succeeds and moved back on rollback.
             string current = Path.Combine(previous, file.Substring(staging.Length + 1));
             string yearFolder = Path.Combine(previous, file.Substring(staging.Length + 1).Split(Path.DirectorySeparatorChar)[0]);
-            // TryDelete returns false when the folder cannot be moved aside, for example because
-            // it is in use. That aborts the install before anything is written.
-            if (Directory.Exists(yearFolder) && (!File.Exists(current) || Hash(File.ReadAllBytes(file)) != Hash(File.ReadAllBytes(current)))) { if (!TryDelete(yearFolder) && Directory.Exists(yearFolder)) throw new IOException("Files of this version are in use. Close Revit, then install again."); }
+            // The move fails when the folder is in use, for example by Revit. That aborts the
+            // install, and rollback moves back any year folder already set aside.
+            if (Directory.Exists(yearFolder) && (!File.Exists(current) || Hash(File.ReadAllBytes(file)) != Hash(File.ReadAllBytes(current)))) { string marker = Path.Combine(previous, "~delete-" + Guid.NewGuid().ToString("N")); try { Directory.Move(yearFolder, marker); aside[yearFolder] = marker; } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { throw new IOException("Files of this version are in use. Close Revit, then install again."); } }
           }
           // Keep the installed version's other Revit folders; replace only this Revit year when needed.
           foreach (int year in years) { string source = Path.Combine(previous, year.ToString()); if (!Directory.Exists(source)) { Directory.Move(Path.Combine(staging, year.ToString()), source); touched.Add(source); } }
@@ -360,16 +361,19 @@ namespace QuasaVel.Setup
           File.WriteAllText(manifestPath, Manifest(template, Path.GetFullPath(Path.Combine(previous, year.ToString(), meta.dll))), new UTF8Encoding(false));
         }
         if (progress != null) progress(100, "Installation complete");
+        foreach (string marker in aside.Values) TryDelete(marker);
         return new Result { State = State.Success, Version = version, Years = years, Message = skippedText };
       }
     }
     catch (Exception ex)
     {
       // Rollback restores manifests first, then removes a newly created version folder, then
-      // removes the year folders added to an existing version. The error is returned, not thrown.
+      // removes the year folders added to an existing version and moves back the ones set aside.
+      // The error is returned, not thrown.
       foreach (KeyValuePair<string, byte[]> backup in backups) { if (backup.Value == null) File.Delete(backup.Key); else File.WriteAllBytes(backup.Key, backup.Value); }
       if (replaced && Directory.Exists(previous)) Directory.Delete(previous, true);
       foreach (string p in touched) Directory.Delete(p, true);
+      foreach (KeyValuePair<string, string> moved in aside) Directory.Move(moved.Value, moved.Key);
       return new Result { State = State.Error, Message = ex.Message };
     }
     finally { if (staging != null && Directory.Exists(staging)) Directory.Delete(staging, true); }
