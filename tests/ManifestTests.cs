@@ -84,17 +84,18 @@ namespace QuasaVel.Setup.Tests
         public void FailedReinstallKeepsTheInstalledYearFolder()
         {
             byte[] package = Package();
-            Assert.Equal(State.Success, Install(package, Engine.Hash(package), null, 2025, 2026).State);
-            string installed = Path.Combine(root, "1.4.0", "2025", Dll);
+            string hash = Engine.Hash(package), installed = Path.Combine(root, "1.4.0", "2025", Dll);
+            IEnumerable<string> VersionFolders() => new SortedSet<string>(Array.ConvertAll(Directory.GetDirectories(Path.Combine(root, "1.4.0")), Path.GetFileName));
+            Assert.Equal(State.Success, Install(package, hash, null, 2025, 2026).State);
             File.WriteAllText(installed, "patched 2025");
-            var result = Install(package, Engine.Hash(package), (percent, text) => { if (percent == 100) throw new IOException("Log is full."); }, 2025, 2026);
+            var result = Install(package, hash, (percent, text) => { if (percent == 100) throw new IOException("Log is full."); }, 2025, 2026);
             Assert.Equal(State.Error, result.State);
             Assert.Equal("patched 2025", File.ReadAllText(installed));
-            Assert.Equal(new[] { "2025", "2026" }, new SortedSet<string>(Array.ConvertAll(Directory.GetDirectories(Path.Combine(root, "1.4.0")), Path.GetFileName)));
+            Assert.Equal(new[] { "2025", "2026" }, VersionFolders());
             Assert.Equal(installed, (string)XDocument.Load(ManifestPath(2025)).Root.Element("AddIn").Element("Assembly"));
-            Assert.Equal(State.Success, Install(package, Engine.Hash(package), null, 2025, 2026).State);
+            Assert.Equal(State.Success, Install(package, hash, null, 2025, 2026).State);
             Assert.Equal("dll 2025", File.ReadAllText(installed));
-            Assert.Equal(new[] { "2025", "2026" }, new SortedSet<string>(Array.ConvertAll(Directory.GetDirectories(Path.Combine(root, "1.4.0")), Path.GetFileName)));
+            Assert.Equal(new[] { "2025", "2026" }, VersionFolders());
         }
 
         [Fact]
