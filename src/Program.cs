@@ -392,7 +392,7 @@ namespace QuasaVel.Setup
         {
             // With redirects disabled, a 3xx comes back as a response, which TextResponse rejects
             // instead of following it to another host.
-            HttpWebRequest request=(HttpWebRequest)WebRequest.Create(uri); request.Method=method; request.Timeout=30000; request.ReadWriteTimeout=30000; request.AllowAutoRedirect=false; request.UserAgent="QuasaVelSetup/0.0.0"; return request;
+            HttpWebRequest request=(HttpWebRequest)WebRequest.Create(uri); request.Method=method; request.Timeout=30000; request.ReadWriteTimeout=30000; request.AllowAutoRedirect=false; request.UserAgent="QuasaVelSetup/"+Engine.SetupVersion; return request;
         }
 
         private static string TextResponse(HttpWebRequest request)
@@ -405,7 +405,7 @@ namespace QuasaVel.Setup
             baseUrl=null; Reply reply; Guid unused; if(!Guid.TryParse(Machine,out unused)) return new Reply{ Message="Could not read this PC's Machine ID."};
             // For example, if the primary gives Error and the backup gives NotAuthorized, the loop
             // returns NotAuthorized with baseUrl set to the backup.
-            reply=new Reply(); foreach(string host in Bases) { Log("Checking authorization via "+host); progress(5,"Checking this PC's access"); reply=Engine.ReadCheck(()=>TextResponse(Request(new Uri(host+"/v1/check?machine="+Uri.EscapeDataString(Machine)+"&version=0.0.0&product="+Product),"GET"))); if(reply.State!=State.Error) { baseUrl=host; break; } Log("Check unreachable or invalid response."); }
+            reply=new Reply(); foreach(string host in Bases) { Log("Checking authorization via "+host); progress(5,"Checking this PC's access"); reply=Engine.ReadCheck(()=>TextResponse(Request(new Uri(host+"/v1/check?machine="+Uri.EscapeDataString(Machine)+"&version="+Engine.SetupVersion+"&product="+Product),"GET"))); if(reply.State!=State.Error) { baseUrl=host; break; } Log("Check unreachable or invalid response."); }
             Log("Authorization outcome: "+reply.State+" "+reply.Reason); return reply;
         }
 
@@ -434,7 +434,7 @@ namespace QuasaVel.Setup
         public void SendRequest(Requester requester)
         {
             // The fields are saved before posting, so they persist even when every host fails.
-            SaveRequester(requester); var body=Engine.Json.Serialize(new { machine=Machine,person=requester.person,phone=requester.phone,email=requester.email,pc=Environment.MachineName,note=requester.note,source="installer",version="0.0.0",product=Product }); byte[] data=Encoding.UTF8.GetBytes(body);
+            SaveRequester(requester); var body=Engine.Json.Serialize(new { machine=Machine,person=requester.person,phone=requester.phone,email=requester.email,pc=Environment.MachineName,note=requester.note,source="installer",version=Engine.SetupVersion,product=Product }); byte[] data=Encoding.UTF8.GetBytes(body);
             // Any exception, including a non-2xx reply, moves on to the next host; the method
             // returns at the first accepted post.
             foreach(string host in Bases) { try { Log("Submitting access request via "+host); var request=Request(new Uri(host+"/v1/request-access"),"POST"); request.ContentType="application/json"; request.ContentLength=data.Length; using(Stream stream=request.GetRequestStream()) stream.Write(data,0,data.Length); TextResponse(request); Log("Access request is in the approval list."); return; } catch(Exception) { Log("Access request endpoint unreachable or rejected request."); } }
