@@ -268,8 +268,8 @@ namespace QuasaVel.Setup
   }
   public static Result Install(byte[] bytes, string hash, string product, string version, IEnumerable<int> installedYears, string root, string addins, string template, Action<int, string> progress = null, IDictionary<int, string> revitVersions = null)
   {
-    string staging = null, previous = null;
-    bool replaced = false;
+    string staging = null, versionFolder = null;
+    bool created = false;
     var touched = new List<string>();
     var backups = new Dictionary<string, byte[]>();
     var aside = new Dictionary<string, string>();
@@ -323,30 +323,30 @@ namespace QuasaVel.Setup
           if (entry.FullName.EndsWith("/")) Directory.CreateDirectory(target);
           else { Directory.CreateDirectory(Path.GetDirectoryName(target)); entry.ExtractToFile(target); }
         }
-        previous = Path.Combine(root, version);
-        if (Directory.Exists(previous))
+        versionFolder = Path.Combine(root, version);
+        if (Directory.Exists(versionFolder))
         {
           foreach (string file in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
           {
             // Each staged file maps to the same relative path under the existing version folder. A
             // year folder with any missing or differing file is moved aside so it can be replaced
             // whole; it is deleted once the install succeeds and moved back on rollback.
-            string current = Path.Combine(previous, file.Substring(staging.Length + 1));
-            string yearFolder = Path.Combine(previous, file.Substring(staging.Length + 1).Split(Path.DirectorySeparatorChar)[0]);
+            string current = Path.Combine(versionFolder, file.Substring(staging.Length + 1));
+            string yearFolder = Path.Combine(versionFolder, file.Substring(staging.Length + 1).Split(Path.DirectorySeparatorChar)[0]);
             // The move fails when the folder is in use, for example by Revit. That aborts the
             // install, and rollback moves back any year folder already set aside.
-            if (Directory.Exists(yearFolder) && (!File.Exists(current) || Hash(File.ReadAllBytes(file)) != Hash(File.ReadAllBytes(current)))) { string marker = Path.Combine(previous, "~delete-" + Guid.NewGuid().ToString("N")); try { Directory.Move(yearFolder, marker); aside[yearFolder] = marker; } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { throw new IOException("Files of this version are in use. Close Revit, then install again."); } }
+            if (Directory.Exists(yearFolder) && (!File.Exists(current) || Hash(File.ReadAllBytes(file)) != Hash(File.ReadAllBytes(current)))) { string marker = Path.Combine(versionFolder, "~delete-" + Guid.NewGuid().ToString("N")); try { Directory.Move(yearFolder, marker); aside[yearFolder] = marker; } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { throw new IOException("Files of this version are in use. Close Revit, then install again."); } }
           }
           // Keep the installed version's other Revit folders; replace only this Revit year when needed.
-          foreach (int year in years) { string source = Path.Combine(previous, year.ToString()); if (!Directory.Exists(source)) { Directory.Move(Path.Combine(staging, year.ToString()), source); touched.Add(source); } }
+          foreach (int year in years) { string destination = Path.Combine(versionFolder, year.ToString()); if (!Directory.Exists(destination)) { Directory.Move(Path.Combine(staging, year.ToString()), destination); touched.Add(destination); } }
         }
         else
         {
           Directory.CreateDirectory(root);
-          // On a fresh version, the whole staging folder becomes the version folder. replaced
+          // On a fresh version, the whole staging folder becomes the version folder. created
           // marks it for deletion on rollback, and staging no longer exists for the finally block.
-          Directory.Move(staging, previous);
-          replaced = true;
+          Directory.Move(staging, versionFolder);
+          created = true;
         }
         if (progress != null) progress(90, "Writing Revit manifests");
         foreach (int year in years)
@@ -358,7 +358,7 @@ namespace QuasaVel.Setup
           Directory.CreateDirectory(Path.GetDirectoryName(manifestPath));
           // The Assembly path is absolute and points at this version's year folder. It is written
           // as UTF-8 without a BOM.
-          File.WriteAllText(manifestPath, Manifest(template, Path.GetFullPath(Path.Combine(previous, year.ToString(), meta.dll))), new UTF8Encoding(false));
+          File.WriteAllText(manifestPath, Manifest(template, Path.GetFullPath(Path.Combine(versionFolder, year.ToString(), meta.dll))), new UTF8Encoding(false));
         }
         if (progress != null) progress(100, "Installation complete");
         foreach (string marker in aside.Values) TryDelete(marker);
@@ -371,7 +371,7 @@ namespace QuasaVel.Setup
       // removes the year folders added to an existing version and moves back the ones set aside.
       // The error is returned, not thrown.
       foreach (KeyValuePair<string, byte[]> backup in backups) { if (backup.Value == null) File.Delete(backup.Key); else File.WriteAllBytes(backup.Key, backup.Value); }
-      if (replaced && Directory.Exists(previous)) Directory.Delete(previous, true);
+      if (created && Directory.Exists(versionFolder)) Directory.Delete(versionFolder, true);
       foreach (string p in touched) Directory.Delete(p, true);
       foreach (KeyValuePair<string, string> moved in aside) Directory.Move(moved.Value, moved.Key);
       return new Result { State = State.Error, Message = ex.Message };
