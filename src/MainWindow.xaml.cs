@@ -14,14 +14,12 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Xml;
 using System.Xml.Linq;
-using Microsoft.Win32;
 
 namespace QuasaVel.Setup
 {
