@@ -39,7 +39,7 @@ namespace QuasaVel.Setup
       base.OnStartup(e);
       // Any bad argument or unknown product lands in the catch below, so the window is never shown
       // in that case.
-      try { bool uninstall; string product = Engine.SelectProduct(Assembly.GetExecutingAssembly().Location, e.Args, out uninstall); MainWindow window = new MainWindow(product, uninstall); window.Show(); }
+      try { bool uninstall; string product = Engine.SelectProduct(Assembly.GetExecutingAssembly().Location, e.Args, out uninstall); new MainWindow(product, uninstall).Show(); }
       catch (Exception ex) { try { Service.Log("Startup error: " + ex.Message); } catch { } MessageBox.Show(ex.Message + "\nLog: " + Service.LogPath, "QuasaVel Setup", MessageBoxButton.OK, MessageBoxImage.Error); Shutdown(1); }
     }
   }
